@@ -1,0 +1,33 @@
+using ZALRELIN.Common;
+using ZALRELIN.Utilities;
+using ZALRELIN.Common.Data;
+using ZALRELIN.Device.IOS;
+using ZALRELIN.Device.IOS.Protocols;
+
+namespace ZALRELIN.Device.AppTransfer.AppData
+{
+    /// <summary>
+    /// Viber transfer task. Its OnWork returns true without touching the device or the backup
+    /// folders.
+    /// </summary>
+    internal class ViberTransferTask : AsyncTask
+    {
+        private IIOSDeviceConnection Connection;
+        private string SrcBackup;
+        private string BackupDir;
+        private string iOSTmpDir;
+
+        public ViberTransferTask(IIOSDeviceConnection Connection, string SrcBackup, string BackupDir, SyncCompletedHandler completed, object userstate)
+            : base(completed, userstate)
+        {
+            this.Connection = Connection;
+            this.SrcBackup = SrcBackup;
+            this.BackupDir = BackupDir;
+        }
+
+        protected override bool OnWork(object userstate)
+        {
+            return true;
+        }
+    }
+}

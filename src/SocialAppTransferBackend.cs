@@ -2,7 +2,6 @@ using System.Xml.Serialization;
 
 using ZALRELIN.Device.IOS;
 using ZALRELIN.Common;
-using ZALRELIN.Device.IOS.Protocols;
 
 namespace ZALRELIN.Device.AppTransfer
 {
@@ -37,7 +36,7 @@ namespace ZALRELIN.Device.AppTransfer
     /// <summary>
     /// Base task that adds named transfer steps and per-step progress events to AsyncTask.
     /// </summary>
-    internal class SocialAppDataTransferTask : AsyncTask, ISocialAppDataTransferTask
+    internal abstract class SocialAppDataTransferTask : AsyncTask, ISocialAppDataTransferTask
     {
         #region ISocialAppDataTransferTask Members
 

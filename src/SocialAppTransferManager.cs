@@ -5,18 +5,12 @@ using System.Timers;
 using System.Xml.Serialization;
 
 using ZALRELIN.Common;
-using ZALRELIN.Utilities.Extensions;
-using ZALRELIN.Common.Cryptography;
 using ZALRELIN.Configuration;
-using ZALRELIN.FileSystem;
-using ZALRELIN.Utilities;
-using ZALRELIN.Threading;
 
 using ZALRELIN.Device.AppTransfer.Transfer.Line;
 using ZALRELIN.Device.AppTransfer.AppData;
 using ZALRELIN.Device.AppTransfer.Transfer;
 using ZALRELIN.Device.IOS;
-using ZALRELIN.Device.IOS.Protocols;
 using ZALRELIN.Device.IOS.iTunesBackup;
 
 namespace ZALRELIN.Device.AppTransfer

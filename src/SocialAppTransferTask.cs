@@ -2,9 +2,7 @@ using System.IO;
 
 using ZALRELIN.Configuration;
 using ZALRELIN.Common;
-using ZALRELIN.Utilities;
 using ZALRELIN.Device.IOS;
-using ZALRELIN.Device.IOS.Protocols;
 
 namespace ZALRELIN.Device.AppTransfer
 {

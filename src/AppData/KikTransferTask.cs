@@ -1,5 +1,4 @@
 using ZALRELIN.Common;
-using ZALRELIN.Utilities;
 using ZALRELIN.Common.Data;
 using ZALRELIN.Device.IOS;
 

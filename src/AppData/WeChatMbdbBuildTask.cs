@@ -3,14 +3,11 @@ using System.Drawing.Imaging;
 using System.Runtime.Serialization.Json;
 
 using ZALRELIN.Common;
-using ZALRELIN.Utilities;
 using ZALRELIN.Common.Data;
-using ZALRELIN.Threading;
 
 using ZALRELIN.Device.AppTransfer.Transfer;
 
 using ZALRELIN.Device.IOS;
-using ZALRELIN.Device.IOS.Protocols;
 using ZALRELIN.Device.IOS.iTunesBackup;
 namespace ZALRELIN.Device.AppTransfer.AppData
 {

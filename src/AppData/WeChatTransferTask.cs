@@ -1,8 +1,6 @@
 using ZALRELIN.Common;
-using ZALRELIN.Utilities;
 using ZALRELIN.Common.Data;
 using ZALRELIN.Device.IOS;
-using ZALRELIN.Device.IOS.Protocols;
 
 namespace ZALRELIN.Device.AppTransfer.AppData
 {

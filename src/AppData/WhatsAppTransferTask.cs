@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using ZALRELIN.Device.IOS;
-using ZALRELIN.Device.IOS.Protocols;
 using ZALRELIN.Common;
 using ZALRELIN.Common.Data;
 using ZALRELIN.Device.IOS.iTunesBackup;

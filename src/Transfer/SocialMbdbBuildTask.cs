@@ -3,9 +3,7 @@ using System.Data.SQLite;
 using System.Collections.Generic;
 using System.IO;
 
-using ZALRELIN.Utilities;
 using ZALRELIN.Common.Data;
-using ZALRELIN.Device.IOS.Protocols;
 using ZALRELIN.Device.IOS;
 using ZALRELIN.Device.IOS.iTunesBackup;
 using ZALRELIN.Device.AppTransfer.Transfer.Line;

@@ -3,12 +3,8 @@ using System.IO;
 using System.Linq;
 
 using ZALRELIN.Common;
-using ZALRELIN.Utilities;
 using ZALRELIN.Common.Data;
-using ZALRELIN.Threading;
-using ZALRELIN.Converter.Android.Data.Line;
 using ZALRELIN.Device.IOS;
-using ZALRELIN.Device.IOS.Protocols;
 using ZALRELIN.Device.IOS.iTunesBackup;
 
 namespace ZALRELIN.Device.AppTransfer.Transfer.Line

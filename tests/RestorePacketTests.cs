@@ -23,12 +23,12 @@ namespace SocialAppTransfer.Tests
 
         private void WsApp(string rows)
         {
-            Sql(Path.Combine(Root, "Databases", "ws_app.db"), "CREATE TABLE media_info(_id INTEGER PRIMARY KEY, p_path, i_path, modify_flag); INSERT INTO media_info(p_path, i_path, modify_flag) VALUES " + rows);
+            WsApp(Path.Combine(Root, "Databases", "ws_app.db"), rows);
         }
 
         private bool Build(int major, CustomContentTypes app)
         {
-            return Run(done => new SocialMbdbBuildTask(Device(major), Android, BackupDir, done, null, app)).ok;
+            return Run(done => new SocialMbdbBuildTask(Device(major), Android, BackupDir, done, null, app).Start(default)).ok;
         }
 
         private List<(string domain, string path, long flags)> ManifestRows()

@@ -38,20 +38,24 @@ namespace SocialAppTransfer.Tests
             }
         }
 
+        protected static void WsApp(string dbPath, string rows)
+        {
+            Sql(dbPath, "CREATE TABLE media_info(_id INTEGER PRIMARY KEY, p_path, i_path, modify_flag); INSERT INTO media_info(p_path, i_path, modify_flag) VALUES " + rows);
+        }
+
         protected static AMDevice Device(int major)
         {
             return new AMDevice { IsArrived = true, Info = { UDID = "UDID", ProductVersion = new Version(major, 0) } };
         }
 
         /// <summary>
-        /// Starts the task that make builds and waits for its completion; returns its outcome.
+        /// Calls start with a completion handler and waits for it; returns the outcome.
         /// </summary>
-        internal static (bool ok, int code, string text) Run(Func<SyncCompletedHandler, AsyncTask> make)
+        internal static (bool ok, int code, string text) Run(Action<SyncCompletedHandler> start)
         {
             var done = new ManualResetEventSlim();
             (bool, int, string) outcome = default;
-            var task = make((ok, code, text, state) => { outcome = (ok, code, text); done.Set(); });
-            task.Start(default);
+            start((ok, code, text, state) => { outcome = (ok, code, text); done.Set(); });
             Assert.True(done.Wait(TimeSpan.FromMinutes(1)), "the task did not end");
             return outcome;
         }

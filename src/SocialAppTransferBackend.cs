@@ -73,11 +73,10 @@ namespace ZALRELIN.Device.AppTransfer
         {
             if (TransferStep != null)
             {
-                // Handlers receive the previous step and then the new one. CurrentStep only
-                // advances while a TransferStep handler is attached.
+                // Handlers receive the previous step and then the new one.
                 TransferStep(this.CurrentStep, newStep);
-                CurrentStep = newStep;
             }
+            CurrentStep = newStep;
         }
 
         public StepName TransferStepName

@@ -168,9 +168,10 @@ namespace ZALRELIN.Device.AppTransfer
             {
                 Loger.WriteLine("Start DeleteCache", LogLevel.Notify);
                 SetNextStep(StepName.DeleteCache);
+                ret = DeleteBackup();
                 SetStepProgress(CurrentStep, 100.0);
-                // This block only runs when ret is true, so the status passed here is always
-                // Succeeded.
+                // Succeeded when the working folder was deleted (or is the caller's source),
+                // Canceled when deleting it failed.
                 base.OnStepChanged(CurrentStep.ToString(), CurrentStep, ret ? TaskCompletedStatus.Succeeded : TaskCompletedStatus.Canceled);
             }
             Loger.WriteLine("End", LogLevel.Notify);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using SocialAppTransfer.Stubs;
 using Xunit;
@@ -61,6 +62,29 @@ namespace SocialAppTransfer.Tests
 
             Assert.NotEmpty(StoreUuid(Path.Combine(Phone, WhatsAppGroup, "ChatStorage.sqlite")));
             Assert.Equal("picture", OnPhone(WhatsAppGroup, "Media/WhatsApp Images/a.jpg"));
+            Assert.False(Directory.Exists(Path.Combine(Tmp, "UDID")));
+        }
+
+        [Fact]
+        public void ACallerListeningOnlyToStepProgressSeesEveryStep()
+        {
+            AndroidBackup();
+            var steps = new List<StepName>();
+
+            Run(done =>
+            {
+                var task = new SocialAppTransferManager(null, NewDevice(14), TransferKind.BackupToDevice, Android, Tmp, CustomContentTypes.WhatsApp, done, null);
+                task.StepProgress += (step, progress) =>
+                {
+                    if (steps.Count == 0 || steps[steps.Count - 1] != step)
+                    {
+                        steps.Add(step);
+                    }
+                };
+                task.Start(default);
+            });
+
+            Assert.Equal(new[] { StepName.Prepare, StepName.Backup, StepName.Transfer, StepName.CreateRestorePacket, StepName.Restore, StepName.DeleteCache }, steps);
         }
 
         [Fact]
@@ -102,6 +126,7 @@ namespace SocialAppTransfer.Tests
 
             Assert.Equal("prepared chats", OnPhone(WhatsAppGroup, "ChatStorage.sqlite"));
             Assert.Equal("picture", OnPhone(WhatsAppGroup, "Media/a.jpg"));
+            Assert.True(File.Exists(Path.Combine(prepared, "Manifest.db")));
         }
 
         [Fact]

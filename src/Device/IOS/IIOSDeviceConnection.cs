@@ -24,7 +24,7 @@ namespace ZALRELIN.Device.IOS
         {
         }
 
-        public CustomContentTypes ContentFilter { get; private set; }
+        protected CustomContentTypes ContentFilter { get; private set; }
 
         public void AddContentFilter(CustomContentTypes contentTypes)
         {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using Xunit;
 using ZALRELIN;
-using ZALRELIN.Common;
 using ZALRELIN.Common.Data;
 using ZALRELIN.Device.IOS;
 

@@ -154,14 +154,18 @@ namespace ZALRELIN.Device.AppTransfer
                 ret = base.ExecuteTask(task, 0.1);
                 fRemainder -= 0.1;
 
-                Loger.WriteLine("Start Restore", LogLevel.Notify);
-                SetNextStep(StepName.Restore);
-                SocialAppRestoreTask restoretask = new SocialAppRestoreTask(Connection, SrcBackup, BackupDir, AppKind, null, null);
-                restoretask.ProgressChanged -= new System.ComponentModel.ProgressChangedEventHandler(this.OnStepTaskProgressChanged);
-                restoretask.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.OnStepTaskProgressChanged);
-                // The restore receives whatever share is left, minus 0.1. With every step run that
-                // is 0.55 - 0.1 - 0.1 - 0.1 = 0.25.
-                ret = base.ExecuteTask(restoretask, CurrentStep.ToString(), CurrentStep, fRemainder - 0.1);
+                // The restore only runs on a complete packet, so a failed build stays a failure.
+                if (ret)
+                {
+                    Loger.WriteLine("Start Restore", LogLevel.Notify);
+                    SetNextStep(StepName.Restore);
+                    SocialAppRestoreTask restoretask = new SocialAppRestoreTask(Connection, SrcBackup, BackupDir, AppKind, null, null);
+                    restoretask.ProgressChanged -= new System.ComponentModel.ProgressChangedEventHandler(this.OnStepTaskProgressChanged);
+                    restoretask.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.OnStepTaskProgressChanged);
+                    // The restore receives whatever share is left, minus 0.1. With every step run that
+                    // is 0.55 - 0.1 - 0.1 - 0.1 = 0.25.
+                    ret = base.ExecuteTask(restoretask, CurrentStep.ToString(), CurrentStep, fRemainder - 0.1);
+                }
             }
             //清除临时文件
             if ((step & StepName.DeleteCache) == StepName.DeleteCache && ret)

@@ -5,6 +5,7 @@ using SocialAppTransfer.Stubs;
 using Xunit;
 using ZALRELIN.Common.Data;
 using ZALRELIN.Device.AppTransfer;
+using ZALRELIN.Device.AppTransfer.AppData;
 using ZALRELIN.Device.IOS;
 
 namespace SocialAppTransfer.Tests
@@ -112,6 +113,12 @@ namespace SocialAppTransfer.Tests
             Assert.NotEmpty(StoreUuid(Path.Combine(Phone, group, "Library/Application Support/PrivateStore/P_u42/Messages/Line.sqlite")));
             Assert.Equal("small", OnPhone(group, "Media/chat/1.thumb"));
             Assert.Equal("big", OnPhone("AppDomain-jp.naver.line", "Media/chat/1.jpg"));
+
+            // A Line database that cannot be created fails the conversion.
+            string lineDb = Path.Combine(Tmp, "Databases", "ios_line.db");
+            File.Delete(lineDb);
+            Directory.CreateDirectory(lineDb);
+            Assert.False(Run(done => new LineTransferTask(NewDevice(14), Android, Path.Combine(Tmp, "UDID"), done, null).Start(default)).ok);
         }
 
         [Fact]
@@ -127,6 +134,10 @@ namespace SocialAppTransfer.Tests
             Assert.Equal("prepared chats", OnPhone(WhatsAppGroup, "ChatStorage.sqlite"));
             Assert.Equal("picture", OnPhone(WhatsAppGroup, "Media/a.jpg"));
             Assert.True(File.Exists(Path.Combine(prepared, "Manifest.db")));
+
+            // A packet that cannot be built is not restored from the Manifest.db left behind.
+            File.Delete(Path.Combine(Root, "work", "Databases", "ws_app.db"));
+            Assert.False(Transfer(NewDevice(14), CustomContentTypes.WhatsApp, TransferKind.AndroidToDevice, prepared).ok);
         }
 
         [Fact]

@@ -439,8 +439,7 @@ namespace ZALRELIN.Device.AppTransfer.AppData
         {
             Loger.WriteLine("Start TransferTask Line", LogLevel.DEBUG);
 
-            // When the database cannot be created the conversion is skipped, yet the method still
-            // returns true.
+            // When the database cannot be created the conversion is skipped and the task fails.
             if (CreateNewLineDB())
             {
                 Loger.WriteLine("End create new line db", LogLevel.DEBUG);
@@ -469,6 +468,10 @@ namespace ZALRELIN.Device.AppTransfer.AppData
                 {
                     return false;
                 }
+            }
+            else
+            {
+                return false;
             }
 
             Loger.WriteLine("End TransferTask Line", LogLevel.DEBUG);

@@ -44,7 +44,7 @@ namespace ZALRELIN.Device.AppTransfer.AppData
             {
                 FileInfo fileInfo = new FileInfo(this.dbPath);
                 // A zero-length file is treated as missing and rebuilt.
-                if (!fileInfo.Exists || fileInfo.Length == 0L)
+                if (!fileInfo.Exists || fileInfo.Length == 0)
                 {
                     string directoryName = Path.GetDirectoryName(this.dbPath);
                     if (!Directory.Exists(directoryName))
@@ -52,11 +52,11 @@ namespace ZALRELIN.Device.AppTransfer.AppData
                         Directory.CreateDirectory(directoryName);
                     }
                     SQLiteConnection.CreateFile(this.dbPath);
-                    this.helper.ExecuteNonQuery(WhatsappSql.CreateMessageDBSqls, new SQLiteParameter[0]);
+                    this.helper.ExecuteNonQuery(WhatsappSql.CreateMessageDBSqls);
                     // The schema version is pinned so the file matches the layout the app expects,
                     // rather than whatever count the CREATE statements left behind.
                     this.helper.ExecuteNonQuery("PRAGMA schema_version = 80");
-                    this.helper.ExecuteNonQuery(WhatsappSql.InitZ_PRIMARYKEYTable, new SQLiteParameter[0]);
+                    this.helper.ExecuteNonQuery(WhatsappSql.InitZ_PRIMARYKEYTable);
                     // Z_MODELCACHE is created only for a major version of 10 or higher; older
                     // targets get no such table.
                     if (vermajor >= 10)
@@ -65,11 +65,9 @@ namespace ZALRELIN.Device.AppTransfer.AppData
                     }
                     // The store UUID is a fresh hyphenated GUID in upper case, so every new
                     // database gets its own identity.
-                    this.helper.ExecuteNonQuery("INSERT INTO Z_METADATA (Z_VERSION, Z_UUID, Z_PLIST) VALUES(1, @Z_UUID, @Z_PLIST);", new SQLiteParameter[]
-                    {
+                    this.helper.ExecuteNonQuery("INSERT INTO Z_METADATA (Z_VERSION, Z_UUID, Z_PLIST) VALUES(1, @Z_UUID, @Z_PLIST);",
                         new SQLiteParameter("@Z_UUID", Guid.NewGuid().ToString("d").ToUpper()),
-                        new SQLiteParameter("@Z_PLIST", this.GetTableZMETADATAPlist())
-                    });
+                        new SQLiteParameter("@Z_PLIST", this.GetTableZMETADATAPlist()));
                 }
                 return true;
             }
@@ -87,43 +85,43 @@ namespace ZALRELIN.Device.AppTransfer.AppData
         /// </summary>
         private byte[] GetTableZMETADATAPlist()
         {
-            NSDictionary nsdictionary = new NSDictionary();
-            nsdictionary.Add("WABlackListItem", Convert.FromBase64String("tUA3p+9kSuWHiSPnaawz92JFG1ZbX1lYqXQ5LZKKJrI="));
-            nsdictionary.Add("WAChatProperties", Convert.FromBase64String("F4Z/TeC3UHNEjwQKYM7jaTKQUjuIIS1dGFGW9cRKyYg="));
-            nsdictionary.Add("WAChatPushConfig", Convert.FromBase64String("JsOqXCugh9yblQizJpgydq9NOq4tRR/+KkB7NzcnxdE="));
-            nsdictionary.Add("WAChatSession", Convert.FromBase64String("cIH0yhAdR0Dfnppo1uoKn4fOJFs+OlnxpgGe7hPEX1M="));
-            nsdictionary.Add("WAGroupInfo", Convert.FromBase64String("rR8insFrF+ZMe8OojOCPPev7xdUqTzRb7K4wXYfFEIA="));
-            nsdictionary.Add("WAGroupMember", Convert.FromBase64String("CW4183OS9qQQI5hK7r4Nf04YfTF0H4KGruSiI1MzCxo="));
-            nsdictionary.Add("WAGroupMembersChange", Convert.FromBase64String("d1Vvxbp9ZVNTSrDTv4Jj1NwSQEpxlldFu5JZZPknqqI="));
-            nsdictionary.Add("WAMediaItem", Convert.FromBase64String("5A9IQaGE0ilROaoxThmUjjmUzF3NRxpSQpm4Hm+/VTo="));
-            nsdictionary.Add("WAMessage", Convert.FromBase64String("m2CUa9KXTWD/Vq5Z5ZryQja+NOM6GqT3YyG8HlFRq4U="));
-            nsdictionary.Add("WAMessageDataItem", Convert.FromBase64String("egi1cp6MenetyRhAXkB9eJagoZZDqFnG+CJYItwG5c4="));
-            nsdictionary.Add("WAMessageInfo", Convert.FromBase64String("wp9GrwH/lqQ6AewpbnZAa+bqaZrRk6MIB2R06ezJ+GM="));
-            nsdictionary.Add("WAProfilePictureItem", Convert.FromBase64String("1hxXtAGIcw9H05Jk/hqNbr9DulKQfO62nZryrt9ENt0="));
-            nsdictionary.Add("WAProfilePushName", Convert.FromBase64String("a0yoL9zv2lEbusS9T6ty+DSQ1gNEl033Y4T2CmwJAt4="));
-            nsdictionary.Add("WAVCardMention", Convert.FromBase64String("+fHT1s28GefKfUQONYjLiZRrI1Bo0lM3JNA3ZS+ZhPg="));
-            nsdictionary.Add("WAZ1PaymentTransaction", Convert.FromBase64String("oquz/d0WrCIdfQ39lX8EeacTnIRuZo6/A21CeXmBZkQ="));
-            NSArray nsarray = new NSArray();
-            nsarray.Add("2.12.14");
-            NSDictionary nsdictionary2 = new NSDictionary();
-            nsdictionary2.Add("BizChatSystemMessageAddedForTwoTiers", true);
-            nsdictionary2.Add("GroupsRequested", 1545705150.334673);
-            nsdictionary2.Add("ListsRequested", true);
-            nsdictionary2.Add("MediaSectionID", true);
-            nsdictionary2.Add("NSPersistenceFrameworkVersion", 866);
-            nsdictionary2.Add("NSStoreModelVersionHashes", nsdictionary);
-            nsdictionary2.Add("NSStoreModelVersionHashesVersion", 3);
-            nsdictionary2.Add("NSStoreModelVersionIdentifiers", nsarray);
-            nsdictionary2.Add("NSStoreType", "SQLite");
+            NSDictionary versionHashes = new NSDictionary();
+            versionHashes.Add("WABlackListItem", Convert.FromBase64String("tUA3p+9kSuWHiSPnaawz92JFG1ZbX1lYqXQ5LZKKJrI="));
+            versionHashes.Add("WAChatProperties", Convert.FromBase64String("F4Z/TeC3UHNEjwQKYM7jaTKQUjuIIS1dGFGW9cRKyYg="));
+            versionHashes.Add("WAChatPushConfig", Convert.FromBase64String("JsOqXCugh9yblQizJpgydq9NOq4tRR/+KkB7NzcnxdE="));
+            versionHashes.Add("WAChatSession", Convert.FromBase64String("cIH0yhAdR0Dfnppo1uoKn4fOJFs+OlnxpgGe7hPEX1M="));
+            versionHashes.Add("WAGroupInfo", Convert.FromBase64String("rR8insFrF+ZMe8OojOCPPev7xdUqTzRb7K4wXYfFEIA="));
+            versionHashes.Add("WAGroupMember", Convert.FromBase64String("CW4183OS9qQQI5hK7r4Nf04YfTF0H4KGruSiI1MzCxo="));
+            versionHashes.Add("WAGroupMembersChange", Convert.FromBase64String("d1Vvxbp9ZVNTSrDTv4Jj1NwSQEpxlldFu5JZZPknqqI="));
+            versionHashes.Add("WAMediaItem", Convert.FromBase64String("5A9IQaGE0ilROaoxThmUjjmUzF3NRxpSQpm4Hm+/VTo="));
+            versionHashes.Add("WAMessage", Convert.FromBase64String("m2CUa9KXTWD/Vq5Z5ZryQja+NOM6GqT3YyG8HlFRq4U="));
+            versionHashes.Add("WAMessageDataItem", Convert.FromBase64String("egi1cp6MenetyRhAXkB9eJagoZZDqFnG+CJYItwG5c4="));
+            versionHashes.Add("WAMessageInfo", Convert.FromBase64String("wp9GrwH/lqQ6AewpbnZAa+bqaZrRk6MIB2R06ezJ+GM="));
+            versionHashes.Add("WAProfilePictureItem", Convert.FromBase64String("1hxXtAGIcw9H05Jk/hqNbr9DulKQfO62nZryrt9ENt0="));
+            versionHashes.Add("WAProfilePushName", Convert.FromBase64String("a0yoL9zv2lEbusS9T6ty+DSQ1gNEl033Y4T2CmwJAt4="));
+            versionHashes.Add("WAVCardMention", Convert.FromBase64String("+fHT1s28GefKfUQONYjLiZRrI1Bo0lM3JNA3ZS+ZhPg="));
+            versionHashes.Add("WAZ1PaymentTransaction", Convert.FromBase64String("oquz/d0WrCIdfQ39lX8EeacTnIRuZo6/A21CeXmBZkQ="));
+            NSArray versionIdentifiers = new NSArray();
+            versionIdentifiers.Add("2.12.14");
+            NSDictionary metadata = new NSDictionary();
+            metadata.Add("BizChatSystemMessageAddedForTwoTiers", true);
+            metadata.Add("GroupsRequested", 1545705150.334673);
+            metadata.Add("ListsRequested", true);
+            metadata.Add("MediaSectionID", true);
+            metadata.Add("NSPersistenceFrameworkVersion", 866);
+            metadata.Add("NSStoreModelVersionHashes", versionHashes);
+            metadata.Add("NSStoreModelVersionHashesVersion", 3);
+            metadata.Add("NSStoreModelVersionIdentifiers", versionIdentifiers);
+            metadata.Add("NSStoreType", "SQLite");
             // With UTC kind this is the property-list reference date, so it is stored as zero
             // seconds.
-            nsdictionary2.Add("VCardsMentionsIndex", new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
-            nsdictionary2.Add("_NSAutoVacuumLevel", 2);
-            nsdictionary2.Add("s.docIDOffset", 4);
-            nsdictionary2.Add("wa.futureproofVersion", 1);
-            nsdictionary2.Add("wa.repairedIndexes", 1);
+            metadata.Add("VCardsMentionsIndex", new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+            metadata.Add("_NSAutoVacuumLevel", 2);
+            metadata.Add("s.docIDOffset", 4);
+            metadata.Add("wa.futureproofVersion", 1);
+            metadata.Add("wa.repairedIndexes", 1);
             // Only the binary plist format is written here.
-            return nsdictionary2.GetBytes(NSPropertyListFormat.Binary);
+            return metadata.GetBytes(NSPropertyListFormat.Binary);
         }
     }
 }

@@ -160,7 +160,7 @@ namespace ZALRELIN.Device.AppTransfer.AppData
                         helper.Close();
                     }
                 }
-                else { Loger.WriteLine(strCompareDbPath + " is not exist", LogLevel.ERROR); isOK = false; ; }
+                else { Loger.WriteLine(strCompareDbPath + " is not exist", LogLevel.ERROR); isOK = false; }
             }
             catch (System.Exception ex)
             {

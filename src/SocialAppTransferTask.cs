@@ -59,8 +59,8 @@ namespace ZALRELIN.Device.AppTransfer
             // unchanged.
             if (e.Value != null && e.Value is BackupErrorCode)
             {
-                BackupErrorCode e1 = (BackupErrorCode)e.Value;
-                switch (e1)
+                BackupErrorCode code = (BackupErrorCode)e.Value;
+                switch (code)
                 {
                     case BackupErrorCode.PhoneLowVersion:
                         log = "The device ios is lower";
@@ -133,8 +133,8 @@ namespace ZALRELIN.Device.AppTransfer
             string log = string.Empty;
             if (e.Value != null && e.Value is BackupErrorCode)
             {
-                BackupErrorCode e1 = (BackupErrorCode)e.Value;
-                switch (e1)
+                BackupErrorCode code = (BackupErrorCode)e.Value;
+                switch (code)
                 {
                     case BackupErrorCode.PhoneLowVersion:
                         log = "The device ios is lower";

@@ -350,13 +350,13 @@ namespace ZALRELIN.Device.AppTransfer.AppData
                             fileName = "724bd3b98b18518b455a87c1f3ac3a0d189c4466";
                         }
 
-                        string strPath = Path.Combine(iOSWhatsAppDBDir, fileName);
-                        string strPath1 = strPath + "_copy";
-                        Loger.WriteLine(string.Format("Start ComBineIosData: {0} to {1}", strPath1, strPath), LogLevel.INFO);
+                        string dbPath = Path.Combine(iOSWhatsAppDBDir, fileName);
+                        string copyPath = dbPath + "_copy";
+                        Loger.WriteLine(string.Format("Start ComBineIosData: {0} to {1}", copyPath, dbPath), LogLevel.INFO);
 
                         // Argument order is the converted database first, then the "_copy"
                         // snapshot taken before conversion.
-                        result = ComBineIosData(strPath, strPath1);
+                        result = ComBineIosData(dbPath, copyPath);
 
                         Loger.WriteLine("DC ret value 4:  " + result.ToString(), LogLevel.DEBUG);
                         if (result != 0)

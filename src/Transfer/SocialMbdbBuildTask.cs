@@ -152,11 +152,11 @@ namespace ZALRELIN.Device.AppTransfer.Transfer
                         for (int z = count % 5000 == 0 ? count / 5000 : (count / 5000 + 1); z > 0; z--, idx += 5000)
                         {
                             string selectsql = string.Format(SelectNewFiles + " LIMIT {0}, {1}", idx, 5000);
-                            List<NewFiles> allChats = helper.ExecuteDataList<NewFiles>(selectsql);
+                            List<NewFiles> files = helper.ExecuteDataList<NewFiles>(selectsql);
 
-                            if (null != allChats && allChats.Count > 0)
+                            if (null != files && files.Count > 0)
                             {
-                                foreach (var item in allChats)
+                                foreach (var item in files)
                                 {
                                     try
                                     {
